@@ -140,7 +140,7 @@ namespace TheFather
                 {
                     CommandConsole.RemoveCommand("fatherquest");
                     CommandConsole.BuildCommand("fatherquest", args =>
-                        CommandConsole.Log(Quests.Current == Quests.QuestKind.None
+                        CommandConsole.Log(Quests.Current == Quests.Q.None
                             ? "No quest from The Father right now."
                             : Quests.HudText())
                     ).Description("Show The Father's current quest  <color=#C8141E>[The Father]</color>");
