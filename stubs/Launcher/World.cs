@@ -105,7 +105,7 @@ static class World
         camp.subRegion = grubDungeons;
         camp.safeArea = true;
         var nestLevel = Level(8, "Nest_Mother", "Mother's Nest", nest);
-        UnityEngine.Object.Instantiate(db.denizenPrefabs[0], nestLevel.transform.position + new Vector3(0f, 0f, 20f), Quaternion.identity).name = "Mother";
+        UnityEngine.Object.Instantiate(db.denizenPrefabs[0], nestLevel.transform.position + new Vector3(0f, 0f, -10f), Quaternion.identity).name = "Mother";
 
         var player = new GameObject("Player") { layer = PlayerLayer };
         var body = player.AddComponent<BoxCollider>();

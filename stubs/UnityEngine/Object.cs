@@ -126,7 +126,7 @@ namespace UnityEngine
             if (t.IsGenericType) return t.GetGenericTypeDefinition() == typeof(List<>) && Serializable(t.GetGenericArguments()[0]);
             return t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
                 || (t.IsValueType && t.Namespace == "UnityEngine")
-                || (t.IsClass && t.IsSerializable && !typeof(Delegate).IsAssignableFrom(t) && !t.Namespace.StartsWith("System"));
+                || (t.IsClass && t.IsSerializable && !typeof(Delegate).IsAssignableFrom(t) && t.Namespace?.StartsWith("System") != true);
         }
 
         /// <summary>References into the cloned hierarchy point at the clones; [Serializable] classes are copied.</summary>
