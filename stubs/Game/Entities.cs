@@ -25,15 +25,12 @@ public class GameEntity : MonoBehaviour
 
 public class Denizen : GameEntity
 {
-    public readonly List<Item> heldItems = new List<Item>();
-
-    /// <summary>Takes an item out of the world into the denizen's grip.</summary>
+    /// <summary>Takes an item, and its pickup out of the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void GrabItem(Item item)
     {
         var drop = item.GetDropObject(false);
         if (drop != null) Destroy(drop.gameObject);
-        heldItems.Add(item);
     }
 }
 

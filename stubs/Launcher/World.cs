@@ -60,7 +60,7 @@ static class World
         mother.GetComponent<DEN_Mother>().psychicCommunicator = comm;
         db.denizenPrefabs.Add(mother);
         db.denizenPrefabs.Add(Prefab("Barnacle", typeof(DEN_Barnacle)));
-        db.denizenPrefabs.Add(Prefab("Barnacle Zombie", typeof(DEN_Barnacle_Zombie)));
+        db.denizenPrefabs.Add(Prefab("Zombie Barnacle", typeof(DEN_Barnacle_Zombie)));
 
         var trinkets = new M_TrinketList();
         trinkets.trinkets.Add(new Trinket { title = "Climbing Kit", itemsToGrant = { db.itemPrefabs[3].GetComponent<Item_Object>() } });

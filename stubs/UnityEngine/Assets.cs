@@ -101,8 +101,6 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        readonly HashSet<string> keywords = new HashSet<string>();
-        int? queue;
 
         public Shader shader { get; private set; }
 
@@ -112,13 +110,12 @@ namespace UnityEngine
         {
             shader = source.shader;
             name = source.name;
-            queue = source.queue;
+            renderQueue = source.renderQueue;
             values = new Dictionary<string, object>(source.values);
-            keywords = new HashSet<string>(source.keywords);
         }
 
         /// <summary>2000 is the opaque geometry queue.</summary>
-        public int renderQueue { get { return queue ?? 2000; } set { queue = value; } }
+        public int renderQueue = 2000;
         public Texture2D mainTexture { get { return values.TryGetValue("_MainTex", out var t) ? t as Texture2D : null; } set { values["_MainTex"] = value; } }
 
         public bool HasProperty(string name) { return shader != null && shader.properties.Contains(name); }
@@ -127,7 +124,8 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { values[name] = value; }
         public void SetTextureScale(string name, Vector2 value) { values[name + "_ST.scale"] = value; }
         public void SetTextureOffset(string name, Vector2 value) { values[name + "_ST.offset"] = value; }
-        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
+        // The stand-in's shaders have no keywords, so none is ever on.
+        public void DisableKeyword(string keyword) { }
     }
 
     public class Renderer : Component

@@ -64,8 +64,8 @@ namespace TheFather.Tests
         public void OmniConsole_ListsHimUnderDenizenInOrder_AndSpawnsHim()
         {
             var g = new Game(Game.Pool("BarnacleQuest")).Play("spawn;spawn the_father;wait 2.5;look 0");
-            Assert.Contains("Item: slug_grub (Slug Grub, Game)\nDenizen: barnacle (Barnacle, Game)\nDenizen: barnacle_zombie (Barnacle Zombie, Game)\n"
-                            + "Denizen: mother (Mother, Game)\nDenizen: the_father (The Father, The Father mod)\nSpawned The Father.", g.Log);
+            Assert.Contains("Item: slug_grub (Slug Grub, Game)\nDenizen: barnacle (Barnacle, Game)\nDenizen: mother (Mother, Game)\n"
+                            + "Denizen: the_father (The Father, The Father mod)\nDenizen: zombie_barnacle (Zombie Barnacle, Game)\nSpawned The Father.", g.Log);
             Assert.Contains("You see: The Father", g.Log);
         }
 
