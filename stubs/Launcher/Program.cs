@@ -51,7 +51,7 @@ static class Actions
             if (level != null) Go(level);
             else Log("Levels: " + string.Join(", ", World.Levels().Select(l => l.name)));
         });
-        Add("look", "look <yaw> [pitch]: turn your view, in degrees, and see what is ahead", a =>
+        Add("look", "look <yaw> [pitch]: turn your view, in degrees (pitch down is positive), and see what is ahead", a =>
         {
             Player.transform.rotation = Quaternion.Euler(0f, Number(a, 0), 0f);
             Eye.localRotation = Quaternion.Euler(a.Length > 1 ? Number(a, 1) : 0f, 0f, 0f);
@@ -59,7 +59,7 @@ static class Actions
                 .Select(r => Root(r.transform)).Distinct()
                 .Select(t => new { t, d = t.position - Eye.position })
                 .Where(x => x.d.magnitude < 40f && Vector3.Dot(x.d.normalized, Eye.forward) > 0.7f)
-                .OrderBy(x => x.d.magnitude).Select(x => Name(x.t.gameObject) + " (" + x.d.magnitude.ToString("0.0", CultureInfo.InvariantCulture) + " m)");
+                .OrderBy(x => x.d.magnitude).Select(x => Frozen(x.t.gameObject) + Name(x.t.gameObject) + " (" + x.d.magnitude.ToString("0.0", CultureInfo.InvariantCulture) + " m)");
             Log(seen.Any() ? "You see: " + string.Join(", ", seen) : "You see nothing in particular.");
         });
         Add("walk", "walk <metres>: walk ahead", a =>
@@ -175,6 +175,9 @@ static class Actions
         var item = go.GetComponent<Item_Object>();
         return item != null ? item.itemData.itemName : go.name.Replace("(Clone)", "");
     }
+
+    /// <summary>A creature whose own behaviours are paused looks frozen.</summary>
+    static string Frozen(GameObject go) { return go.GetComponents<Denizen>().Any(d => !d.enabled) ? "frozen " : ""; }
 
     static string Hex(Color c)
     {

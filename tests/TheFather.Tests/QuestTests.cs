@@ -52,7 +52,9 @@ namespace TheFather.Tests
         [Fact]
         public void BuddyQuest_KeptTillTheNextRegion_LostWhenDeadOrLeftBehind()
         {
-            var kept = new Game(Game.Pool("BuddyQuest")).Play(Game.Meet("storage") + ";take;wait 10;go hub;wait 1;fatherquest");
+            var kept = new Game(Game.Pool("BuddyQuest")).Play(Game.Meet("storage") + ";look 0;take;wait 10;go hub;wait 1;fatherquest;drop buddy;look 0 45");
+            Assert.Contains("You see: frozen Calming Buddy (4.", kept.Log);
+            Assert.Contains("You see: Calming Buddy (", kept.Log);
             Assert.Contains("THE FATHER: Keep the Calming Buddy safe until the next region - done!", kept.Log);
             var lost = new Game(Game.Pool("BuddyQuest")).Play(Game.Meet("storage") + ";take;drop buddy;kill buddy;wait 10;"
                 + Game.Meet("hub") + ";walk -20;wait 16;fatherquest");
