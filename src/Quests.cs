@@ -296,11 +296,12 @@ namespace TheFather
             bool allowNew = true;
 
             // Reaching grub territory pre-empts whatever else he would give you.
-            if (GrubsDue && Current != Q.None && Current != Q.Grubs && !Completed && !Failed)
+            if (GrubsDue && Current != Q.None && Current != Q.Grubs && !Completed && !Failed
+                && !(Current == Q.Fetch && HasFetchItem()))
             {
-                // Reached only for an open quest; a finished or failed one is still resolved
-                // below. After Clear, Current is None, so the next block is skipped and
-                // GiveNewQuest hands out grubs.
+                // Reached only for an open quest; a finished or failed one, or a fetch whose item
+                // is carried, is still resolved below. After Clear, Current is None, so the next
+                // block is skipped and GiveNewQuest hands out grubs.
                 p.Lines.Add("Forget that other thing. This is more important.");
                 Clear();
             }

@@ -47,6 +47,12 @@ namespace TheFather.Tests
             var g = new Game(Game.Pool("FetchQuest", "GrubQuest")).Play(Game.Meet("storage") + ";wait 8;" + Game.Meet("camp") + ";wait 1;fatherquest");
             Assert.Contains("[#C8141E] Forget that other thing. This is more important.", g.Log);
             Assert.Contains("THE FATHER: Give the Mother 3 grubs (0/3)", g.Log);
+            var carried = new Game(Game.Pool("FetchQuest", "GrubQuest") + "FetchItems = flare")
+                .Play(Game.Meet("storage") + ";wait 8;give flare;" + Game.Meet("camp") + ";wait 12;inventory");
+            Assert.DoesNotContain("Forget that other thing.", carried.Log);
+            Assert.Matches("(You did good, kid.|Not bad. Not bad at all.|Knew I could count on ya.)", carried.Log);
+            Assert.Contains("The Father gave a quest: Grubs (target 3)", carried.Log);
+            Assert.DoesNotMatch("You carry:.*Flare", carried.Log);
         }
 
         [Fact]
