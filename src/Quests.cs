@@ -297,11 +297,11 @@ namespace TheFather
 
             // Reaching grub territory pre-empts whatever else he would give you.
             if (GrubsDue && Current != Q.None && Current != Q.Grubs && !Completed && !Failed
-                && !(Current == Q.Fetch && HasFetchItem()))
+                && !(Current == Q.Fetch && HasFetchItem()))   // a carried fetch item is handed over below
             {
-                // Reached only for an open quest; a finished or failed one, or a fetch whose item
-                // is carried, is still resolved below. After Clear, Current is None, so the next
-                // block is skipped and GiveNewQuest hands out grubs.
+                // Reached only for an open quest; a finished or failed one is still resolved
+                // below. After Clear, Current is None, so the next block is skipped and
+                // GiveNewQuest hands out grubs.
                 p.Lines.Add("Forget that other thing. This is more important.");
                 Clear();
             }
