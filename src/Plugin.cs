@@ -219,7 +219,7 @@ namespace TheFather
             if (template != null) return template;
             if (Data == null) return null;
 
-            var go = FatherBuilder.Build(Data, Scale.Value, null, out FatherAnimator anim, out Transform[] bones);
+            var go = FatherBuilder.Build(Data, Scale.Value, null, out FatherAnimator anim, out Transform[] points);
             go.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(go);
 
@@ -227,7 +227,7 @@ namespace TheFather
             FatherLook.Apply(smr, Data);
 
             var den = go.AddComponent<DEN_TheFather>();
-            den.Setup(anim, bones);
+            den.Setup(anim, points);
 
             template = go;
             return template;
