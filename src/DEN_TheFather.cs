@@ -286,10 +286,10 @@ namespace TheFather
                     drop.canPickup = true;
 
                     // Pause the item's own behaviours so it stays put until it is taken.
-                    var paths = go.GetComponents<Denizen>().Where(d => d.enabled && d.GetComponent<DEN_SlugGrub>() == null);
+                    var denizens = go.GetComponents<Denizen>().Where(d => d.enabled && d.GetComponent<DEN_SlugGrub>() == null);
                     // Only behaviours that were enabled are recorded, so OnTaken re-enables
                     // exactly those. A drop carrying DEN_SlugGrub has nothing paused.
-                    var paused = paths.Cast<Behaviour>().ToArray();
+                    var paused = denizens.Cast<Behaviour>().ToArray();
                     foreach (var b in paused)
                     {
                         b.enabled = false;
