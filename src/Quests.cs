@@ -435,9 +435,9 @@ namespace TheFather
         }
 
         /// <summary> Called when his gifts are gone; losing the buddy fails the Buddy quest. </summary>
-        public static void OnGiftsLeft(bool buddyLeft)
+        public static void OnGiftsLeft(bool buddyLost)
         {
-            if (Current == Q.Buddy && buddyLeft) Fail("lost");
+            if (Current == Q.Buddy && buddyLost) Fail("lost");
         }
 
         static bool TakeFetchItem()
